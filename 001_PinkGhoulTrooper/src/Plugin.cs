@@ -35,10 +35,10 @@ namespace PinkGhoulTrooper
     public sealed class GhoulReplacement : BodyReplacementBase
     {
         protected override GameObject LoadAssetsAndReturnModel() { return Plugin.Prefab; }
-        protected override AvatarBodyUpdater.AvatarUpdater GetAvatarUpdater() { return new FloorAlignedAvatarUpdater(); }
+        protected override AvatarUpdater GetAvatarUpdater() { return new FloorAlignedAvatarUpdater(); }
     }
 
-    public sealed class FloorAlignedAvatarUpdater : AvatarBodyUpdater.AvatarUpdater
+    public sealed class FloorAlignedAvatarUpdater : AvatarUpdater
     {
         public override void AssignModelReplacement(GameObject player, GameObject replacement)
         {
