@@ -109,8 +109,8 @@ namespace UnityEngine
                 if (component is MonoBehaviour behaviour && behaviour.awoken) Engine.SendMessage(behaviour, "OnDestroy");
                 component.gameObject.components.Remove(component);
             }
-            obj.destroyed = true;
             Loaded.Remove(obj);
+            obj.destroyed = true;
         }
 
         // There is one scene, and it is never unloaded.
