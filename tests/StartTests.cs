@@ -39,11 +39,11 @@ public class StartTests : World
     {
         WithFile("haloscrap", null, () => Host.StartPlugins(typeof(HaloScrap.Plugin)));
         Assert.Contains("[Error  :Unity Log] FileNotFoundException: Halo Scrap visual bundle missing or incompatible", Log);
-        Assert.Empty(Harmony.GetAllPatchedMethods());
+        Assert.False(Harmony.HasAnyPatches("Garvalio.HaloScrap"));
 
         Host.StartPlugins(typeof(HaloScrap.Plugin));
         Assert.Equal(new[] { "GameNetworkManager.Start", "GrabbableObject.SetScrapValue", "GrabbableObject.Start", "StartOfRound.Start" },
-            Harmony.GetAllPatchedMethods().Select(method => method.DeclaringType.Name + "." + method.Name).OrderBy(name => name, System.StringComparer.Ordinal));
+            Harmony.GetAllPatchedMethods().Where(method => Harmony.GetPatchInfo(method).Owners.Contains("Garvalio.HaloScrap")).Select(method => method.DeclaringType.Name + "." + method.Name).OrderBy(name => name, System.StringComparer.Ordinal));
     }
 
     [Fact]
