@@ -40,15 +40,11 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var copy = Instantiate(original, parent);
-            var transform = (copy as GameObject)?.transform;
-            if (transform != null) { transform.position = position; transform.rotation = rotation; }
-            return copy;
-        }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Copy(original, parent, null, default);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Copy(original, parent, position, rotation);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        // A copy of a game object is parented and placed before any of it wakes, as in Unity.
+        static T Copy<T>(T original, Transform parent, Vector3? position, Quaternion rotation) where T : Object
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             if (!(original is GameObject source))
@@ -68,10 +64,12 @@ namespace UnityEngine
                     foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         if (field.GetValue(component) is Object value && copies.TryGetValue(value, out var copy))
                             field.SetValue(component, copy);
+            root.transform.SetParent(parent, false);
+            if (position.HasValue) { root.transform.position = position.Value; root.transform.rotation = rotation; }
             // The copies stay asleep until all of them are in place, then wake together.
             foreach (var pair in copies)
                 if (pair.Key is GameObject sourceObject) ((GameObject)pair.Value).activeSelf = sourceObject.activeSelf;
-            root.transform.SetParent(parent, false);
+            Engine.Wake(root);
             return (T)(Object)root;
         }
 
