@@ -18,21 +18,21 @@ namespace PinkGhoulTrooper
         {
             base.UpdateModel();
             Transform avatarSpine = GetAvatarTransformFromBoneName("spine");
-            Transform viewLeftToe = GetAvatarTransformFromBoneName("toe.L");
-            Transform viewRightToe = GetAvatarTransformFromBoneName("toe.R");
-            Transform localLeftToe = GetPlayerTransformFromBoneName("toe.L");
-            Transform localRightToe = GetPlayerTransformFromBoneName("toe.R");
+            Transform avatarLeftToe = GetAvatarTransformFromBoneName("toe.L");
+            Transform avatarRightToe = GetAvatarTransformFromBoneName("toe.R");
+            Transform playerLeftToe = GetPlayerTransformFromBoneName("toe.L");
+            Transform playerRightToe = GetPlayerTransformFromBoneName("toe.R");
 
             // Skips the frame if either rig lacks a spine or toe bone, leaving the base pose
             // unchanged.
-            if (!avatarSpine || !viewLeftToe || !viewRightToe || !localLeftToe || !localRightToe)
+            if (!avatarSpine || !avatarLeftToe || !avatarRightToe || !playerLeftToe || !playerRightToe)
                 return;
 
-            float localAverage = (localLeftToe.position.y + localRightToe.position.y) * 0.5f;
-            float viewAverage = (viewLeftToe.position.y + viewRightToe.position.y) * 0.5f;
+            float playerAverage = (playerLeftToe.position.y + playerRightToe.position.y) * 0.5f;
+            float avatarAverage = (avatarLeftToe.position.y + avatarRightToe.position.y) * 0.5f;
             // Example: player toes at 0.10 and 0.14 average 0.12, avatar toes at 0.30 and 0.34
             // average 0.32, so the spine moves down 0.20.
-            avatarSpine.position += Vector3.up * (localAverage - viewAverage);
+            avatarSpine.position += Vector3.up * (playerAverage - avatarAverage);
         }
     }
 }
