@@ -98,8 +98,8 @@ namespace HaloScrap
             Item template=all.FirstOrDefault(x=>x.isScrap && x.spawnPrefab && x.spawnPrefab.GetComponent<PhysicsProp>()!=null);
             if(!template) throw new System.InvalidOperationException("No vanilla PhysicsProp scrap template is loaded. Cannot register Halo Scrap safely.");
             foreach(Definition def in Definitions) {
-                GameObject old=bundle.LoadAsset<GameObject>("Assets/Generated/"+def.Key+".prefab");
-                if(!old) throw new System.IO.InvalidDataException("Missing prefab "+def.Key);
+                GameObject model=bundle.LoadAsset<GameObject>("Assets/Generated/"+def.Key+".prefab");
+                if(!model) throw new System.IO.InvalidDataException("Missing prefab "+def.Key);
                 Item item=Object.Instantiate(template); item.name="HaloScrap_"+def.Key;
                 // Setting min and max to the same value fixes the sale value, for example 300 for
                 // the Energy Sword.
@@ -112,7 +112,7 @@ namespace HaloScrap
                 item.positionOffset=new Vector3(0f,0f,0.10f); item.restingRotation=Vector3.zero; item.verticalOffset = 0.04f; item.floorYOffset=0;
                 GameObject prefab=NetworkPrefabs.CreateNetworkPrefab("HaloScrap_"+def.Key);
                 prefab.layer=LayerMask.NameToLayer("Props"); prefab.tag="PhysicsProp";
-                GameObject visual=Object.Instantiate(old,prefab.transform); visual.name="HaloVisual";
+                GameObject visual=Object.Instantiate(model,prefab.transform); visual.name="HaloVisual";
                 BindGameMaterials(visual,template);
                 foreach(Transform t in visual.GetComponentsInChildren<Transform>(true)) t.gameObject.layer=prefab.layer;
                 MeshRenderer[] renderers=visual.GetComponentsInChildren<MeshRenderer>(true);
@@ -194,12 +194,12 @@ namespace HaloScrap
                 if(existingObject){reused++;continue;}
                 // Parents the item to the elevator so it moves with the ship. The flags set next
                 // mark it as ship scrap that persists across rounds.
-                GameObject gameObject=Object.Instantiate(def.Item.spawnPrefab,target,round.elevatorTransform.rotation,round.elevatorTransform);
-                GrabbableObject grab=gameObject.GetComponent<GrabbableObject>();
+                GameObject itemObject=Object.Instantiate(def.Item.spawnPrefab,target,round.elevatorTransform.rotation,round.elevatorTransform);
+                GrabbableObject grab=itemObject.GetComponent<GrabbableObject>();
                 grab.isInElevator=true; grab.isInShipRoom=true; grab.isInFactory=false; grab.scrapPersistedThroughRounds=true; grab.fallTime=0f;
                 grab.SetScrapValue(def.Value);
                 // Only the server reaches this point, because of the IsServer checks above.
-                gameObject.GetComponent<NetworkObject>().Spawn(false); spawned++;
+                itemObject.GetComponent<NetworkObject>().Spawn(false); spawned++;
             }
             Plugin.Log("SHIP PREVIEW: spawned "+spawned+" items on the host; reused "+reused+" matching ship items. One preview setup per lobby; moon transitions do not respawn the set.");
         }
