@@ -55,12 +55,12 @@ namespace HaloScrap
                 Material[] mats=rd.sharedMaterials;
                 for(int i=0;i<mats.Length;i++) {
                     Material old=mats[i];
-                    if(!old) throw new System.IO.InvalidDataException("Missing Halo material data");
+                    if(!old) throw new InvalidDataException("Missing Halo material data");
                     // Takes the albedo from _MainTex when the source material has it, and from
                     // _BaseColorMap otherwise. A material with neither texture aborts
                     // registration.
                     Texture albedo=old.HasProperty("_MainTex")?old.GetTexture("_MainTex"):old.GetTexture("_BaseColorMap");
-                    if(!albedo) throw new System.IO.InvalidDataException("Missing Halo albedo: "+old.name);
+                    if(!albedo) throw new InvalidDataException("Missing Halo albedo: "+old.name);
                     bool emissive=old.name.StartsWith("HALO_EMISSIVE_");
                     // Each new material is cloned from a game-owned HDRP/Lit material whose shader
                     // is supported. Bundle materials are used only as a texture source.
@@ -99,13 +99,13 @@ namespace HaloScrap
             if(!template) throw new System.InvalidOperationException("No vanilla PhysicsProp scrap template is loaded. Cannot register Halo Scrap safely.");
             foreach(Definition def in Definitions) {
                 GameObject model=bundle.LoadAsset<GameObject>("Assets/Generated/"+def.Key+".prefab");
-                if(!model) throw new System.IO.InvalidDataException("Missing prefab "+def.Key);
+                if(!model) throw new InvalidDataException("Missing prefab "+def.Key);
                 Item item=Object.Instantiate(template); item.name="HaloScrap_"+def.Key;
                 // Setting min and max to the same value fixes the sale value, for example 300 for
                 // the Energy Sword.
                 item.itemName=def.Name; item.isScrap=true; item.minValue=def.Value; item.maxValue=def.Value; item.creditsWorth=def.Value;
                 item.itemIcon=bundle.LoadAsset<Sprite>("Assets/Generated/"+def.Key+"Icon.png");
-                if(!item.itemIcon) throw new System.IO.InvalidDataException("Missing unique model icon: "+def.Key);
+                if(!item.itemIcon) throw new InvalidDataException("Missing unique model icon: "+def.Key);
                 item.weight=1.05f; item.twoHanded=false; item.twoHandedAnimation=false; item.requiresBattery=false;
                 item.isDefensiveWeapon=false; item.itemSpawnsOnGround=true; item.toolTips=new string[0]; item.meshVariants=new Mesh[0]; item.materialVariants=new Material[0];
                 item.canBeInspected=false; item.saveItemVariable=false; item.rotationOffset=Vector3.zero;
@@ -146,7 +146,6 @@ namespace HaloScrap
     public sealed class ShipPreviewSpawner : MonoBehaviour {
         bool attempted;
         System.Collections.IEnumerator Start() {
-            Collider room=null;
             StartOfRound round=GetComponent<StartOfRound>();
             // Polls once per frame for up to 1800 frames. On the last frame it gives up without
             // spawning anything.
@@ -169,7 +168,7 @@ namespace HaloScrap
             int spawned=0,reused=0;
             GrabbableObject[] existing=Object.FindObjectsOfType<GrabbableObject>();
             Vector3 center=round.middleOfShipNode?round.middleOfShipNode.position:round.playerSpawnPositions[0].position;
-            room=round.shipInnerRoomBounds;
+            Collider room=round.shipInnerRoomBounds;
             Vector3 safeCenter=room.bounds.center; center.x=safeCenter.x; center.z=safeCenter.z;
             for(int i=0;i<Plugin.Definitions.Length;i++) {
                 Plugin.Definition def=Plugin.Definitions[i];
